@@ -191,7 +191,7 @@ namespace RepeatDllCS
             {
                 for (int i = 0; i < imgResult.Cols; i++)
                 {
-                    if (imgResult.GetArray(j, i)[0] <= 0)
+                    if (imgResult.Get<float>(j, i) <= 0)
                         continue;
                     isAreaOverlapped = false;
                     // A new positive pixel either replaces a stronger-scoring neighbour within
@@ -201,10 +201,10 @@ namespace RepeatDllCS
                         if (Distance(highPosList[k].pos, new Vector2(i, j)) < calcScale)
                         {
                             isAreaOverlapped = true;
-                            if (imgResult.GetArray(j, i)[0] > highPosList[k].value)
+                            if (imgResult.Get<float>(j, i) > highPosList[k].value)
                             {
                                 HighPos highPos;
-                                highPos.value = imgResult.GetArray(j, i)[0];
+                                highPos.value = imgResult.Get<float>(j, i);
                                 highPos.pos = new Vector2(i, j);
                                 highPosList[k] = highPos;
                             }
@@ -214,7 +214,7 @@ namespace RepeatDllCS
                     {
                         HighPos highPos;
                         highPos.pos = new Vector2(i, j);
-                        highPos.value = imgResult.GetArray(j, i)[0];
+                        highPos.value = imgResult.Get<float>(j, i);
                         highPosList.Add(highPos);
                     }
                 }
