@@ -64,6 +64,7 @@ namespace RepeatDllCS
             mat = original.ToMat();
             
             repeatFound = new List<Vector2>();
+            repeatRect = new int[4];
             
            Find(mat);
 
@@ -116,7 +117,7 @@ namespace RepeatDllCS
                 //정렬 후 중복 제거
                 List<float> similaritySorted = new List<float>();
                 // An empty similarity list throws here, and the catch returns false, leaving
-                // repeatRect unchanged from the previous call (all zeros on the first call).
+                // this call's repeatRect all zeros.
                 float prev = similarity[0];
                 similaritySorted.Add(similarity[0]);
                 for (int i = 1; i < similarity.Count; i++)
