@@ -1,0 +1,82 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using RepeatDllCS;
+using Xunit;
+
+namespace RepeatDllCS.Tests
+{
+    public class RepeatPointsReturnTests
+    {
+        // Saves an image as a JPEG in the temp folder and returns its file:// URL.
+        static string Save(Bitmap image)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".jpg");
+            image.Save(path, ImageFormat.Jpeg);
+            image.Dispose();
+            return new Uri(path).AbsoluteUri;
+        }
+
+        // A 1200x800 image tiled with a tile of random filled ellipses and rectangles.
+        static string Tiled(int tileWidth, int tileHeight)
+        {
+            Random random = new Random(7);
+            Bitmap tile = new Bitmap(tileWidth, tileHeight);
+            using (Graphics g = Graphics.FromImage(tile))
+            {
+                g.Clear(Color.LightGray);
+                for (int i = 0; i < 8; i++)
+                {
+                    Brush brush = new SolidBrush(Color.FromArgb(random.Next(256), random.Next(256), random.Next(256)));
+                    Rectangle r = new Rectangle(random.Next(tileWidth), random.Next(tileHeight), random.Next(8, tileWidth / 2), random.Next(8, tileHeight / 2));
+                    if (i % 2 == 0) g.FillEllipse(brush, r); else g.FillRectangle(brush, r);
+                }
+            }
+            Bitmap image = new Bitmap(1200, 800);
+            using (Graphics g = Graphics.FromImage(image))
+                g.FillRectangle(new TextureBrush(tile), 0, 0, 1200, 800);
+            return Save(image);
+        }
+
+        static bool IsMultiple(int length, int period)
+        {
+            int rest = length % period;
+            return length >= period - 3 && (rest <= 3 || period - rest <= 3);
+        }
+
+        [Fact]
+        public void TiledImageGivesRectangleOfWholePeriods()
+        {
+            IRepeatPointsReturn repeat = new RepeatPointsReturn();
+            int[] rect = repeat.ShowRepeatPoints(Tiled(120, 80));
+
+            Assert.True(IsMultiple(rect[2], 120), "width " + rect[2]);
+            Assert.True(IsMultiple(rect[3], 80), "height " + rect[3]);
+        }
+
+        [Fact]
+        public void PlainImageGivesZerosAfterAFoundRectangle()
+        {
+            IRepeatPointsReturn repeat = new RepeatPointsReturn();
+            int[] found = repeat.ShowRepeatPoints(Tiled(100, 100));
+            Bitmap plain = new Bitmap(800, 600);
+            using (Graphics g = Graphics.FromImage(plain))
+                g.Clear(Color.Gray);
+
+            int[] rect = repeat.ShowRepeatPoints(Save(plain));
+
+            Assert.NotEqual(0, found[2]);
+            Assert.Equal(new[] { 0, 0, 0, 0 }, rect);
+        }
+
+        [Fact]
+        public void UnreadableUrlThrows()
+        {
+            IRepeatPointsReturn repeat = new RepeatPointsReturn();
+            string missing = new Uri(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png")).AbsoluteUri;
+
+            Assert.ThrowsAny<Exception>(() => repeat.ShowRepeatPoints(missing));
+        }
+    }
+}
