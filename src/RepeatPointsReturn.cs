@@ -59,6 +59,8 @@ namespace RepeatDllCS
             
             //URL에서 이미지 가져오기
             original = WebImageView(url);
+            if (original == null)
+                throw new ArgumentException("Could not read an image from " + url, "url");
 
             //MAT형식으로 변환
             mat = original.ToMat();

@@ -76,7 +76,7 @@ namespace RepeatDllCS.Tests
             IRepeatPointsReturn repeat = new RepeatPointsReturn();
             string missing = new Uri(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png")).AbsoluteUri;
 
-            Assert.ThrowsAny<Exception>(() => repeat.ShowRepeatPoints(missing));
+            Assert.Throws<ArgumentException>(() => repeat.ShowRepeatPoints(missing));
         }
     }
 }
