@@ -261,7 +261,7 @@ namespace RepeatDllCS
             { 
               if (repeatPoints.Count>i&&repeatResult[i] > 0.001)
                 {
-                    repeatResult[i - 1] = repeatResult[i];
+                    repeatResult[i - 1] = Math.Max(repeatResult[i - 1], repeatResult[i]);
                 }
             }
 

@@ -18,7 +18,8 @@ namespace RepeatDllCS.Tests
             return new Uri(path).AbsoluteUri;
         }
 
-        // A 1200x800 image tiled with a tile of random filled ellipses and rectangles.
+        // A 1200x800 image tiled with a tile of random filled ellipses and rectangles, one per
+        // 1200 square pixels of the tile.
         static string Tiled(int tileWidth, int tileHeight)
         {
             Random random = new Random(7);
@@ -26,10 +27,10 @@ namespace RepeatDllCS.Tests
             using (Graphics g = Graphics.FromImage(tile))
             {
                 g.Clear(Color.LightGray);
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < tileWidth * tileHeight / 1200; i++)
                 {
                     Brush brush = new SolidBrush(Color.FromArgb(random.Next(256), random.Next(256), random.Next(256)));
-                    Rectangle r = new Rectangle(random.Next(tileWidth), random.Next(tileHeight), random.Next(8, tileWidth / 2), random.Next(8, tileHeight / 2));
+                    Rectangle r = new Rectangle(random.Next(tileWidth), random.Next(tileHeight), random.Next(8, 60), random.Next(8, 40));
                     if (i % 2 == 0) g.FillEllipse(brush, r); else g.FillRectangle(brush, r);
                 }
             }
@@ -45,14 +46,18 @@ namespace RepeatDllCS.Tests
             return length >= period - 3 && (rest <= 3 || period - rest <= 3);
         }
 
-        [Fact]
-        public void TiledImageGivesRectangleOfWholePeriods()
+        // A 300x300 tile repeats fewer than 51 times, so fewer peaks are found than the
+        // score pass in Find walks over.
+        [Theory]
+        [InlineData(120, 80)]
+        [InlineData(300, 300)]
+        public void TiledImageGivesRectangleOfWholePeriods(int tileWidth, int tileHeight)
         {
             IRepeatPointsReturn repeat = new RepeatPointsReturn();
-            int[] rect = repeat.ShowRepeatPoints(Tiled(120, 80));
+            int[] rect = repeat.ShowRepeatPoints(Tiled(tileWidth, tileHeight));
 
-            Assert.True(IsMultiple(rect[2], 120), "width " + rect[2]);
-            Assert.True(IsMultiple(rect[3], 80), "height " + rect[3]);
+            Assert.True(IsMultiple(rect[2], tileWidth), "width " + rect[2]);
+            Assert.True(IsMultiple(rect[3], tileHeight), "height " + rect[3]);
         }
 
         [Fact]
