@@ -138,11 +138,10 @@ namespace RepeatDllCS
                 highPoint[0] = originalPoints[repeatSimilarity.IndexOf(similaritySorted[similaritySorted.Count - 1])];
                 int num = 1;
                 highPoint[1] = originalPoints[repeatSimilarity.IndexOf(similaritySorted[similaritySorted.Count-num-1])];
-                // highPoint[1] is replaced while either signed difference from highPoint[0] is
-                // under 40, so a candidate is kept only when it lies at least 40 to the right and
-                // at least 40 below in both axes; if none qualifies, the loop stops at the lowest
-                // distinct similarity and that point stays.
-                while (highPoint[0].X - highPoint[1].X < 40 || highPoint[0].Y - highPoint[1].Y < 40)
+                // highPoint[1] is replaced while it lies within 40 of highPoint[0] in both axes, so
+                // the highest candidate at least 40 away in either axis is kept; if none qualifies,
+                // the loop stops at the lowest distinct similarity and that point stays.
+                while (Math.Abs(highPoint[0].X - highPoint[1].X) < 40 && Math.Abs(highPoint[0].Y - highPoint[1].Y) < 40)
                 {
                     num++;
                     if(similaritySorted.Count-num-1<0)

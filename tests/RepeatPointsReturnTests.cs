@@ -60,6 +60,18 @@ namespace RepeatDllCS.Tests
             Assert.True(IsMultiple(rect[3], tileHeight), "height " + rect[3]);
         }
 
+        // A 120x800 tile repeats only along X, so the two points share a row and the
+        // rectangle is a square.
+        [Fact]
+        public void HorizontalRepeatGivesSquareOfWholePeriods()
+        {
+            IRepeatPointsReturn repeat = new RepeatPointsReturn();
+            int[] rect = repeat.ShowRepeatPoints(Tiled(120, 800));
+
+            Assert.True(IsMultiple(rect[2], 120), "width " + rect[2]);
+            Assert.Equal(rect[2], rect[3]);
+        }
+
         [Fact]
         public void PlainImageGivesZerosAfterAFoundRectangle()
         {
