@@ -42,10 +42,12 @@ namespace RepeatDllCS
         {
             try
             {
-                WebClient wc = new WebClient();
-                Stream s = wc.OpenRead(url);
-                Bitmap img = Image.FromStream(s) as Bitmap;
-                return img;
+                using (WebClient wc = new WebClient())
+                {
+                    Stream s = new MemoryStream(wc.DownloadData(url));
+                    Bitmap img = Image.FromStream(s) as Bitmap;
+                    return img;
+                }
             }
             catch
             {
@@ -69,6 +71,8 @@ namespace RepeatDllCS
             repeatRect = new int[4];
             
            Find(mat);
+            mat.Dispose();
+            original.Dispose();
 
             // Coordinates are truncated to whole pixels; originalPoints shares the order of
             // repeatSimilarity so indices line up.
@@ -279,6 +283,10 @@ namespace RepeatDllCS
             }
 
             repeatSimilarity = repeatResult;
+            GraySrc.Dispose();
+            cutImg.Dispose();
+            imgBase.Dispose();
+            imgResult.Dispose();
         }
         Mat FindTarget(Mat CropedInput) //이미지 자르기
         {
@@ -295,6 +303,8 @@ namespace RepeatDllCS
             Mat Descriptor = CropedInput.Clone();
 
             akaze.DetectAndCompute(CropedInput, null, out Points, Descriptor);
+            akaze.Dispose();
+            Descriptor.Dispose();
 
             // Counts keypoints per cell of a 10x10 grid over the cropped area.
             int[,] countArray = new int[10, 10]; // 특징값이 포함된 구간 카운트횟수
