@@ -38,7 +38,7 @@ namespace RepeatDllCS
         /// <summary>
         /// Returns null if the download or decode fails.
         /// </summary>
-        Bitmap WebImageView(string url)
+        Bitmap DownloadImage(string url)
         {
             try
             {
@@ -60,7 +60,7 @@ namespace RepeatDllCS
             Mat mat; 
             
             //URL에서 이미지 가져오기
-            original = WebImageView(url);
+            original = DownloadImage(url);
             if (original == null)
                 throw new ArgumentException("Could not read an image from " + url, "url");
 
@@ -85,10 +85,10 @@ namespace RepeatDllCS
                 originalPoints[i] = repeatPoints[i];
             }
 
-            RepeatPoint_Paint();
+            SetRepeatRect();
             return repeatRect;
         }
-        void RepeatPoint_Paint()
+        void SetRepeatRect()
         {
             int MinWidth = 5;
             int MinHeight = 5;
@@ -168,25 +168,25 @@ namespace RepeatDllCS
             // The working width is fixed at 600 and the height keeps the aspect ratio, e.g.
             // 1200x800 gives 600x400; integer division truncates.
             int height = 600 * input.Height / input.Width;
-            Mat GraySrc = input.Resize(new OpenCvSharp.Size(600, height), 0, 0, InterpolationFlags.Linear);
+            Mat resizedSrc = input.Resize(new OpenCvSharp.Size(600, height), 0, 0, InterpolationFlags.Linear);
             
             // Only the central half of the image, in each axis, is searched for the template.
-            Mat cutImg = CropImage(GraySrc, (int)(GraySrc.Width * 0.25), (int)(GraySrc.Height * 0.25), (int)(GraySrc.Width * 0.5), (int)(GraySrc.Height * 0.5));
+            Mat cutImg = CropImage(resizedSrc, (int)(resizedSrc.Width * 0.25), (int)(resizedSrc.Height * 0.25), (int)(resizedSrc.Width * 0.5), (int)(resizedSrc.Height * 0.5));
 
             Mat imgBase = FindTarget(cutImg);
 
             // MatchTemplate output size is source minus template plus one in each axis.
-            int resultX = GraySrc.Width - imgBase.Width + 1;
-            int resultY = GraySrc.Height - imgBase.Height + 1;
+            int resultX = resizedSrc.Width - imgBase.Width + 1;
+            int resultY = resizedSrc.Height - imgBase.Height + 1;
 
             Mat imgResult = new Mat(resultY, resultX, MatType.CV_32FC1);//비교 결과
-            Cv2.MatchTemplate(GraySrc, imgBase, imgResult, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
+            Cv2.MatchTemplate(resizedSrc, imgBase, imgResult, OpenCvSharp.TemplateMatchModes.CCoeffNormed);
 
             //0.3이하는 0으로
-            float minPoint = 0.3f;
-            float _Max = 1.0f;
+            float minScore = 0.3f;
+            float maxScore = 1.0f;
             // Scores at or below 0.3 become zero and are skipped in the scan below.
-            Cv2.Threshold(imgResult, imgResult, minPoint, _Max, OpenCvSharp.ThresholdTypes.Tozero);
+            Cv2.Threshold(imgResult, imgResult, minScore, maxScore, OpenCvSharp.ThresholdTypes.Tozero);
 
             // Peaks closer than the larger template side are treated as the same match.
             float calcScale = Math.Max(imgBase.Width, imgBase.Height);                  //계산시 중첩되는 영역에 대해 비교하지 않기 위한 계수값
@@ -247,7 +247,7 @@ namespace RepeatDllCS
             // Sorts by score, highest first.
             highPosList.Sort(new HighPosSort());
 
-            List<Vector2> repeatPoints = new List<Vector2>();
+            List<Vector2> peakPoints = new List<Vector2>();
             List<float> repeatResult = new List<float>();
             foreach (var item in highPosList)
             {
@@ -255,14 +255,14 @@ namespace RepeatDllCS
                 
                 // Positions are shifted by half of calcScale to point near the template centre;
                 // for a 30x20 template, calcScale is 30 and the shift is 15 on both axes.
-                repeatPoints.Add(new Vector2(highPos.pos.X + calcScale/2, highPos.pos.Y + calcScale/2));
+                peakPoints.Add(new Vector2(highPos.pos.X + calcScale/2, highPos.pos.Y + calcScale/2));
                 repeatResult.Add((float)highPos.value);
             }
 
             //51번째 데이터까지는, 그 이후 값이 0.001보다 크며,
             for(int i=50;i>0;i--)
             { 
-              if (repeatPoints.Count>i&&repeatResult[i] > 0.001)
+              if (peakPoints.Count>i&&repeatResult[i] > 0.001)
                 {
                     repeatResult[i - 1] = Math.Max(repeatResult[i - 1], repeatResult[i]);
                 }
@@ -273,17 +273,17 @@ namespace RepeatDllCS
             float max = repeatResult[0];
 
             //반환값 처리
-            for (int i = 0; i < repeatPoints.Count; i++)
+            for (int i = 0; i < peakPoints.Count; i++)
             {
                 // Maps back from the 600-wide working image to the source size, e.g. X 300 in a
                 // 600-wide copy of a 1200-wide image becomes 600.
-                Vector2 POI = new Vector2(repeatPoints[i].X * input.Width / GraySrc.Width, repeatPoints[i].Y * input.Height / GraySrc.Height);
+                Vector2 POI = new Vector2(peakPoints[i].X * input.Width / resizedSrc.Width, peakPoints[i].Y * input.Height / resizedSrc.Height);
                 repeatFound.Add(POI);
                 repeatResult[i] = repeatResult[i] / max;
             }
 
             repeatSimilarity = repeatResult;
-            GraySrc.Dispose();
+            resizedSrc.Dispose();
             cutImg.Dispose();
             imgBase.Dispose();
             imgResult.Dispose();
