@@ -249,10 +249,8 @@ namespace RepeatDllCS
 
             List<Vector2> peakPoints = new List<Vector2>();
             List<float> repeatResult = new List<float>();
-            foreach (var item in highPosList)
+            foreach (HighPos highPos in highPosList)
             {
-                HighPos highPos = item;
-                
                 // Positions are shifted by half of calcScale to point near the template centre;
                 // for a 30x20 template, calcScale is 30 and the shift is 15 on both axes.
                 peakPoints.Add(new Vector2(highPos.pos.X + calcScale/2, highPos.pos.Y + calcScale/2));
@@ -342,8 +340,8 @@ namespace RepeatDllCS
                     }
                 }
             }
-            int resultX = (int)(CropedInput.Width * (indexX) / 10);
-            int resultY = (int)(CropedInput.Height * (indexY) / 10);
+            int resultX = CropedInput.Width * indexX / 10;
+            int resultY = CropedInput.Height * indexY / 10;
             // The template is the chosen grid cell, one tenth of the crop in each axis.
             Mat imgTarget = CropImage(CropedInput, resultX, resultY, CropedInput.Width / 10, CropedInput.Height / 10);
             return imgTarget;
